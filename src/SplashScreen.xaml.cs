@@ -6,6 +6,8 @@ using System.Net.Http;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows;
+using System.Windows.Media;
+using System.Windows.Media.Animation;
 
 namespace Lornero
 {
@@ -16,6 +18,8 @@ namespace Lornero
         public SplashScreen()
         {
             InitializeComponent();
+            LogoRotation.BeginAnimation(RotateTransform.AngleProperty,
+                new DoubleAnimation(0, 360, TimeSpan.FromSeconds(2)) { RepeatBehavior = RepeatBehavior.Forever });
             this.Loaded += SplashScreen_Loaded;
         }
 
