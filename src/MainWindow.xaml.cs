@@ -118,6 +118,7 @@ namespace Lornero
         {
             if (e.IsSuccess)
             {
+                currentGame = "UNINITIALIZED";
                 CheckRunningGames(null, null);
             }
             else

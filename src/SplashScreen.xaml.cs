@@ -156,7 +156,11 @@ namespace Lornero
             catch (Exception ex)
             {
                 MessageBox.Show("Impossible d'installer la mise à jour. L'application va se lancer avec l'ancienne version.\n\nErreur: " + ex.Message, "Erreur de Mise à Jour", MessageBoxButton.OK, MessageBoxImage.Error);
-                // Cleanup new exe if it failed
+                // Put the old exe back if it was moved away, then cleanup new exe
+                if (!File.Exists(currentExe) && File.Exists(oldExe))
+                {
+                    File.Move(oldExe, currentExe);
+                }
                 if (File.Exists(newExe))
                 {
                     File.Delete(newExe);
